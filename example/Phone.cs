@@ -24,8 +24,6 @@ namespace Example
 
     public static class Phone
     {
-        public const string Commands = "play, skip, stop, end, shutdown, seek SECONDS [LENGTH], scrobbling on|off, station URI, tiles [DAYS SINCE LAST RUN]";
-
         private static readonly IsolatedStorageSettings Settings = IsolatedStorageSettings.ApplicationSettings;
 
         private static XElement data;
@@ -96,11 +94,11 @@ namespace Example
                     shown = Waited(agent);
                     break;
                 default:
-                    return "commands: " + Commands + "\n";
+                    return "commands: play, skip, stop, end, shutdown, seek SECONDS [LENGTH], scrobbling on|off, station URI, tiles [DAYS SINCE LAST RUN]\n";
             }
 
             AudioTrack track = player.Track;
-            shown += "player: " + player.PlayerState + (track == null ? ", no track" : string.Format(
+            shown += "player: " + player.PlayerState + " at volume " + player.Volume + (track == null ? ", no track" : string.Format(
                 ", \"{0}\" by {1} on {2}, {3:0} of {4:0} s, tag {5}", track.Title, track.Artist, track.Album, player.Position.TotalSeconds, track.Duration.TotalSeconds, track.Tag)) + "\n";
             foreach (MediaHistoryItem item in MediaHistory.Instance.RecentPlays.Prepend(MediaHistory.Instance.NowPlaying).Where(i => i != null))
             {

@@ -12,9 +12,7 @@ namespace Example
         {
             using (Phone.Start(args[0], args[1], args[2], args[3], args.Skip(4)))
             {
-                Console.WriteLine("commands: " + Phone.Commands);
-                string command;
-                while ((command = Console.ReadLine()) != null)
+                for (string command = "help"; command != null; command = Console.ReadLine())
                 {
                     Console.Write(Phone.Execute(command));
                 }

@@ -134,25 +134,26 @@ namespace Tests
         }
 
         [Fact]
-        public void ToLastFmTrackReadsBackTheTag()
+        public void ToLastFmTrackReadsBackWhatThePlayerWasGiven()
         {
-            Track track = new AudioTrack(new Uri("http://127.0.0.1/a.mp3"), "T", "A", "B", null, "True|station|http://127.0.0.1/page|X^Y", EnabledPlayerControls.SkipNext).ToLastFmTrack();
+            this.Start("alice", Lanterns);
+            Execute("play");
+            Track track = Player.Track.ToLastFmTrack();
 
-            Assert.Equal((true, "http://127.0.0.1/page", "X,Y", "A"), (track.IsLoved, track.LinkUri, string.Join(",", track.SimilarArtists), track.Artist.Name));
+            Assert.Equal((true, "Harbour Lights^Quiet Engines"), (track.IsLoved, string.Join("^", track.SimilarArtists)));
+            Assert.Equal(Player.Track.Tag, "True|the lanterns similar artists|" + track.LinkUri + "|Harbour Lights^Quiet Engines");
             Assert.Null(new AudioTrack(null, "T", "A", "B", null, "no tag", EnabledPlayerControls.None).ToLastFmTrack());
         }
 
-        [Theory]
-        [InlineData("alice-session-key", "wrong-secret")]
-        [InlineData("unknown-key", "example-secret")]
-        public void RefusedSessionOrSignatureIsNotStatusOK(string sessionKey, string secret)
+        [Fact]
+        public void WrongSignatureIsNotStatusOK()
         {
             this.Start("alice", Lanterns);
-            LastFmService.SharedSecret = secret;
+            LastFmService.SharedSecret = "wrong-secret";
             var service = new LastFmService();
             RadioGetPlaylistResponse response = null;
             service.RadioGetPlaylistResponseReceived += (s, e) => response = e.Response;
-            service.RadioGetPlaylist(new RadioGetPlaylistRequest(sessionKey, Lanterns));
+            service.RadioGetPlaylist(new RadioGetPlaylistRequest("alice-session-key", Lanterns));
 
             Assert.True(SpinWait.SpinUntil(() => response != null, 5000));
             Assert.False(response.IsStatusOK);

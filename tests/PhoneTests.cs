@@ -5,7 +5,6 @@ namespace Tests
     using System;
     using System.Collections.Generic;
     using System.IO;
-    using System.IO.IsolatedStorage;
     using System.Linq;
     using System.Reflection;
     using Example;
@@ -32,10 +31,10 @@ namespace Tests
 
         protected void Start(string user, string station, params string[] tiles)
         {
-            Type agent = typeof(AudioPlayer);
-            ((Queue<Track>)agent.GetField("Playlist", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-            agent.GetField("currentTrack", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            agent.GetField("radioTitle", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, string.Empty);
+            FieldInfo Field(string name) => typeof(AudioPlayer).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+            ((Queue<Track>)Field("Playlist").GetValue(null)).Clear();
+            Field("currentTrack").SetValue(null, null);
+            Field("radioTitle").SetValue(null, string.Empty);
             LastFmApplication.UserSession = new UserSession();
             BackgroundAudioPlayer.Instance.Track = null;
             ShellTile.ActiveTiles.ToList().ForEach(t => t.Delete());

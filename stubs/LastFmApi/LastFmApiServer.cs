@@ -114,13 +114,7 @@ namespace LastFmApi
                     return this.Playlist(parameters["station"]);
                 case "track.scrobble":
                     string scrobble = string.Format(
-                        "scrobble for {0}: {1} - {2} [{3}], {4} s, started {5:u}",
-                        user.Attribute("name").Value,
-                        parameters["artist"],
-                        parameters["track"],
-                        parameters["album"],
-                        parameters["duration"],
-                        DateTimeOffset.FromUnixTimeSeconds(long.Parse(parameters["timestamp"])));
+                        "scrobble for {0}: {1} - {2} [{3}], {4} s, started {5:u}", (string)user.Attribute("name"), parameters["artist"], parameters["track"], parameters["album"], parameters["duration"], DateTimeOffset.FromUnixTimeSeconds(long.Parse(parameters["timestamp"])));
                     Console.WriteLine(scrobble);
                     lock (this.Scrobbles)
                     {

@@ -60,50 +60,36 @@ namespace Microsoft.Consulting.Phone.LastFm.Services
             this.Send(request, () => this.UserGetTopArtistsResponseReceived);
         }
 
-        /// <summary>
-        /// The api_sig: the MD5 of the name and value pairs sorted by name, followed by the secret.
-        /// </summary>
-        private static string Sign(IEnumerable<KeyValuePair<string, string>> sortedParameters)
-        {
-            string text = string.Concat(sortedParameters.Select(p => p.Key + p.Value)) + SharedSecret;
-            return Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
-        }
-
         private void Send<TResponse>(LastFmRequest request, Func<EventHandler<ResponseReceivedEventArgs<TResponse>>> responseReceived)
             where TResponse : LastFmResponse, new()
         {
-            var parameters = new SortedDictionary<string, string>(request.Parameters, StringComparer.Ordinal);
-            parameters["method"] = request.Method;
-            parameters["api_key"] = ApiKey;
+            var parameters = new SortedDictionary<string, string>(request.Parameters, StringComparer.Ordinal) { ["method"] = request.Method, ["api_key"] = ApiKey };
             if (request.SessionKey != null)
             {
+                // api_sig: the MD5 of the name and value pairs sorted by name, followed by the secret.
                 parameters["sk"] = request.SessionKey;
-                parameters["api_sig"] = Sign(parameters);
+                string signed = string.Concat(parameters.Select(p => p.Key + p.Value)) + SharedSecret;
+                parameters["api_sig"] = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(signed))).ToLowerInvariant();
             }
 
-            Task.Run(
-                async () =>
-                    {
-                        var response = new TResponse();
-                        try
-                        {
-                            var content = new FormUrlEncodedContent(parameters);
-                            HttpResponseMessage message = request.SessionKey == null
-                                                              ? await Client.GetAsync(new Uri(Root, "?" + await content.ReadAsStringAsync()))
-                                                              : await Client.PostAsync(Root, content);
-                            response.Load(XElement.Parse(await message.Content.ReadAsStringAsync()));
-                        }
-                        catch (Exception)
-                        {
-                            // A failed request leaves IsStatusOK false.
-                        }
+            Task.Run(async () =>
+            {
+                var response = new TResponse();
+                try
+                {
+                    var content = new FormUrlEncodedContent(parameters);
+                    HttpResponseMessage message = request.SessionKey == null
+                        ? await Client.GetAsync(new Uri(Root, "?" + await content.ReadAsStringAsync()))
+                        : await Client.PostAsync(Root, content);
+                    response.Load(XElement.Parse(await message.Content.ReadAsStringAsync()));
+                }
+                catch (Exception)
+                {
+                    // A failed request leaves IsStatusOK false.
+                }
 
-                        EventHandler<ResponseReceivedEventArgs<TResponse>> handler = responseReceived();
-                        if (handler != null)
-                        {
-                            handler(this, new ResponseReceivedEventArgs<TResponse>(response));
-                        }
-                    });
+                responseReceived()?.Invoke(this, new ResponseReceivedEventArgs<TResponse>(response));
+            });
         }
     }
 }

@@ -13,22 +13,21 @@ namespace Microsoft.Consulting.Phone.LastFm.Services.Model
         protected override void Read(XElement lfm)
         {
             XElement playlist = lfm.Element(Xspf + "playlist");
-            this.Playlist = new Playlist
-                                {
-                                    Title = (string)playlist.Element(Xspf + "title"),
-                                    Tracks = playlist.Descendants(Xspf + "track").Select(
-                                        t => new Track
-                                                 {
-                                                     Url = (string)t.Element(Xspf + "location"),
-                                                     Title = (string)t.Element(Xspf + "title"),
-                                                     Artist = new Artist { Name = (string)t.Element(Xspf + "creator") },
-                                                     Album = new Album { Name = (string)t.Element(Xspf + "album") },
-                                                     ImageUrl = (string)t.Element(Xspf + "image"),
-                                                     LinkUri = (string)t.Descendants(Xspf + "trackpage").FirstOrDefault(),
-                                                     IsLoved = (string)t.Descendants(Xspf + "loved").FirstOrDefault() == "1",
-                                                     SimilarArtists = t.Descendants(Xspf + "similar").Select(s => s.Value).ToList()
-                                                 }).ToList()
-                                };
+            this.Playlist = new Playlist { Title = (string)playlist.Element(Xspf + "title") };
+            foreach (XElement track in playlist.Descendants(Xspf + "track"))
+            {
+                this.Playlist.Tracks.Add(new Track
+                    {
+                        Url = (string)track.Element(Xspf + "location"),
+                        Title = (string)track.Element(Xspf + "title"),
+                        Artist = new Artist { Name = (string)track.Element(Xspf + "creator") },
+                        Album = new Album { Name = (string)track.Element(Xspf + "album") },
+                        ImageUrl = (string)track.Element(Xspf + "image"),
+                        LinkUri = (string)track.Descendants(Xspf + "trackpage").FirstOrDefault(),
+                        IsLoved = (string)track.Descendants(Xspf + "loved").FirstOrDefault() == "1",
+                        SimilarArtists = track.Descendants(Xspf + "similar").Select(s => s.Value).ToList()
+                    });
+            }
         }
     }
 }
