@@ -5,6 +5,7 @@ namespace Tests
     using System.Threading;
     using Example;
     using Microsoft.Consulting.Phone.Common.Services;
+    using Microsoft.Consulting.Phone.LastFm.Common;
     using Microsoft.Consulting.Phone.LastFm.Model;
     using Microsoft.Consulting.Phone.LastFm.PlaybackAgent;
     using Microsoft.Consulting.Phone.LastFm.Services;
@@ -115,6 +116,34 @@ namespace Tests
             MediaHistoryItem recent = MediaHistory.Instance.RecentPlays[0];
             Assert.Equal("the lanterns similar artists", recent.Title);
             Assert.Equal((Lanterns, "deepLink"), (recent.PlayerContext["radioUrl"], recent.PlayerContext["launchfrom"]));
+        }
+
+        [Fact]
+        public void PlayCompletesWhenTheFirstFetchIsRefused()
+        {
+            this.Start("carol", Lanterns);
+
+            Assert.DoesNotContain("no NotifyComplete", Phone.Execute("play"));
+        }
+
+        [Fact]
+        public void PlayCompletesWithNoCachedSession()
+        {
+            this.Start("alice", Lanterns);
+            IsolatedStorageSettings.ApplicationSettings["Session"] = null;
+
+            Assert.DoesNotContain("no NotifyComplete", Phone.Execute("play"));
+        }
+
+        [Fact]
+        public void SkipCompletesAndPlaysTheNextTrackWhenTheScrobbleThrows()
+        {
+            this.Start("alice", Lanterns);
+            Execute("play", "seek 120 200");
+            LastFmApplication.UserSession.Session = null;
+
+            Assert.DoesNotContain("no NotifyComplete", Phone.Execute("skip"));
+            Assert.Equal("Salt Roads", Player.Track.Title);
         }
 
         [Fact]

@@ -173,6 +173,12 @@ namespace Microsoft.Consulting.Phone.LastFm.PlaybackAgent
             }
             catch (Exception)
             {
+                // The pending calls of Play and SkipNext will not finish after an error, so the
+                // agent completes here.
+                if (action == UserAction.SkipNext || action == UserAction.Play)
+                {
+                    this.WrappedNotifyComplete();
+                }
             }
 
             // Inform the system that the requested action is complete(except for Play and SkipNext, which complete once the pending calls are done)
@@ -262,9 +268,9 @@ namespace Microsoft.Consulting.Phone.LastFm.PlaybackAgent
                                                                      {
                                                                          // When nothing has started playing yet, the new
                                                                          // entries are used immediately. Otherwise this fetch
-                                                                         // only refilled the queue, and the pending call is
-                                                                         // closed.
-                                                                         if (currentTrack == null)
+                                                                         // only refilled the queue, or failed, and the pending
+                                                                         // call is closed.
+                                                                         if (currentTrack == null && Playlist.Count > 0)
                                                                          {
                                                                              this.GetNextTrack();
                                                                          }
@@ -351,8 +357,8 @@ namespace Microsoft.Consulting.Phone.LastFm.PlaybackAgent
         {
             var nowPlaying = new MediaHistoryItem { Title = radioTitle };
 
-            // The image streams are opened inside the using block for the store, and MediaHistory
-            // reads them later.
+            // The image streams are opened inside the using block for the store. MediaHistory reads
+            // them when the item is set, and they are closed after that.
             using (IsolatedStorageFile isoStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 // Tag stations use a fixed tile. Other stations use an image cached under
@@ -385,6 +391,8 @@ namespace Microsoft.Consulting.Phone.LastFm.PlaybackAgent
             catch (Exception)
             {
             }
+
+            nowPlaying.ImageStream.Dispose();
         }
 
         /// <summary>
@@ -429,6 +437,8 @@ namespace Microsoft.Consulting.Phone.LastFm.PlaybackAgent
                 {
                 }
             }
+
+            recentPlay.ImageStream.Dispose();
         }
 
         /// <summary>
@@ -467,11 +477,12 @@ namespace Microsoft.Consulting.Phone.LastFm.PlaybackAgent
 
                                 // Returning here leaves the pending call open until
                                 // CommandCompleted or CommandFailed fires. If Scrobble throws,
-                                // neither handler runs and the call stays registered.
+                                // neither handler runs, so the call is removed below.
                                 command.Scrobble(track, durationInSeconds, LastFmApp.UserSession.Session.Key);
                             }
                             catch (Exception)
                             {
+                                this.RemoveRecordLastPlayedTrackDetailsCalls("Scrobbling failed: " + trackDetails, getNextTrack);
                             }
 
                             return;
