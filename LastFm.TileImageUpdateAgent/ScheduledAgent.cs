@@ -43,12 +43,12 @@ namespace LastFm.TileImageUpdateAgent
             {
                 var vm = new EventsPageViewModel();
                 
-                var Session = CacheManager.GetValue<UserSession>("Session");
-                if (Session != null)
+                var session = CacheManager.GetValue<UserSession>("Session");
+                if (session != null)
                 {
                     // LoadUserEvents is passed the username from the session that was just stored.
                     // Without a cached session the tile is left unchanged.
-                    LastFmApplication.UserSession = Session;
+                    LastFmApplication.UserSession = session;
                     vm.LoadUserEvents(LastFmApplication.UserSession.Session.Username);
 
                     int spin = 0;
@@ -63,17 +63,17 @@ namespace LastFm.TileImageUpdateAgent
                         // The default picture is used when the list is empty.
                         Uri newImage = new Uri("/images/SecondaryTileBackground.png", UriKind.Relative);
 
-                        EventViewModel artist = vm.UserEvents.FirstOrDefault();
-                        if (artist != null)
+                        EventViewModel firstEvent = vm.UserEvents.FirstOrDefault();
+                        if (firstEvent != null)
                         {
-                            newImage = new Uri(artist.ImageUrl);
+                            newImage = new Uri(firstEvent.ImageUrl);
                         }
 
                         // The image is cached before the tile data is built, because
                         // BackgroundImage reads the cached copy of this same Uri.
                         CacheManager.AddTileImage(newImage);
 
-                        StandardTileData TileData = new StandardTileData
+                        StandardTileData tileData = new StandardTileData
                         {
                             Title = "Last.fm",
                             BackgroundImage = CacheManager.CachedVersionOfTileImage(newImage),
@@ -82,7 +82,7 @@ namespace LastFm.TileImageUpdateAgent
                             BackBackgroundImage = new Uri("/images/SecondaryTileBackground.png", UriKind.Relative)
                         };
 
-                        tile.Update(TileData);
+                        tile.Update(tileData);
                     }
                 }
             }
@@ -106,15 +106,15 @@ namespace LastFm.TileImageUpdateAgent
                 {
                     Uri newImage = new Uri("/images/SecondaryTileBackground.png", UriKind.Relative);
 
-                    EventViewModel artist = vm.EventsNearMe.FirstOrDefault();
-                    if (artist != null)
+                    EventViewModel firstEvent = vm.EventsNearMe.FirstOrDefault();
+                    if (firstEvent != null)
                     {
-                        newImage = new Uri(artist.ImageUrl);
+                        newImage = new Uri(firstEvent.ImageUrl);
                     }
 
                     CacheManager.AddTileImage(newImage);
 
-                    StandardTileData TileData = new StandardTileData
+                    StandardTileData tileData = new StandardTileData
                     {
                         Title = "Last.fm",
                         BackgroundImage = CacheManager.CachedVersionOfTileImage(newImage),
@@ -123,7 +123,7 @@ namespace LastFm.TileImageUpdateAgent
                         BackBackgroundImage = new Uri("/images/SecondaryTileBackground.png", UriKind.Relative)
                     };
 
-                    tile.Update(TileData);
+                    tile.Update(tileData);
                 }
             }
 
@@ -145,12 +145,12 @@ namespace LastFm.TileImageUpdateAgent
                     // IndexOf returns -1 when there is no '?', and Substring then throws.
                     query = tile.NavigationUri.ToString().Substring(tile.NavigationUri.ToString().IndexOf('?'));
                 }
-                string[] parameters = query.TrimStart(new char[] { '?' }).Split(new char[] { '&' });
+                string[] parameters = query.TrimStart('?').Split('&');
                 // Takes the first parameter whose name starts with "username", ignoring case, and
                 // drops its first 9 characters, the length of "username=". For
                 // "?username=alice&top=weeklyartists" this yields "alice". First throws if no
                 // parameter matches, and OnInvoke's catch then skips the rest of the run.
-                string username = parameters.First(s => s.StartsWith("username", System.StringComparison.OrdinalIgnoreCase)).Substring(9);
+                string username = parameters.First(s => s.StartsWith("username", StringComparison.OrdinalIgnoreCase)).Substring(9);
 
                 var vm = new UserInfoPageViewModel();
 
@@ -164,8 +164,8 @@ namespace LastFm.TileImageUpdateAgent
                 if (vm.TopWeeklyArtists != null)
                 {
                     Uri newImage = new Uri("/images/SecondaryTileBackground.png", UriKind.Relative);
-                    string text = "top weekly artist";
-                    string title = "Last.fm";
+                    string backContent = "top weekly artist";
+                    string backTitle = "Last.fm";
 
                     ArtistLinkViewModel artist = vm.TopWeeklyArtists.FirstOrDefault();
                     if (artist != null)
@@ -173,23 +173,23 @@ namespace LastFm.TileImageUpdateAgent
                         // With an artist, the back title becomes "top weekly artist" and the back
                         // content becomes the artist's name in lower case. With no artist, both
                         // stay at their defaults.
-                        title = text;
+                        backTitle = backContent;
                         newImage = new Uri(artist.ImageUrl);
-                        text = artist.ArtistName.ToLower(CultureInfo.CurrentUICulture);
+                        backContent = artist.ArtistName.ToLower(CultureInfo.CurrentUICulture);
                     }
 
                     CacheManager.AddTileImage(newImage);
 
-                    StandardTileData TileData = new StandardTileData
+                    StandardTileData tileData = new StandardTileData
                     {
                         Title = "Last.fm",
                         BackgroundImage = CacheManager.CachedVersionOfTileImage(newImage),
-                        BackContent = text,
-                        BackTitle = title,
+                        BackContent = backContent,
+                        BackTitle = backTitle,
                         BackBackgroundImage = new Uri("/images/SecondaryTileBackground.png", UriKind.Relative)
                     };
 
-                    tile.Update(TileData);
+                    tile.Update(tileData);
                 }
             }
         }
