@@ -54,9 +54,8 @@ namespace Microsoft.Consulting.Phone.LastFm.PlaybackAgent
                     {
                         if (track.Artist != null)
                         {
-                            Track oldTrack = currentTrack;
                             Track nextTrack = track.ToLastFmTrack();
-                            if (nextTrack != null && oldTrack != nextTrack)
+                            if (nextTrack != null && currentTrack != nextTrack)
                             {
                                 currentTrack = nextTrack;
                             }
@@ -500,13 +499,11 @@ namespace Microsoft.Consulting.Phone.LastFm.PlaybackAgent
                 return;
             }
 
-            {
-                // Covers a null track or zero seconds played, which can happen when a track is
-                // skipped before it starts. The pending call is still cleared so the synchroniser
-                // can complete.
-                this.RemoveRecordLastPlayedTrackDetailsCalls(
-                    string.Format("**** Invalid track details - Istrack null  - {0}, Seconds played - {1}", track == null, secondsPlayed), getNextTrack);
-            }
+            // Covers a null track or zero seconds played, which can happen when a track is
+            // skipped before it starts. The pending call is still cleared so the synchroniser
+            // can complete.
+            this.RemoveRecordLastPlayedTrackDetailsCalls(
+                string.Format("**** Invalid track details - Istrack null  - {0}, Seconds played - {1}", track == null, secondsPlayed), getNextTrack);
         }
 
         private void RemoveRecordLastPlayedTrackDetailsCalls(string logMessage, bool getNextTrack)
